@@ -78,6 +78,13 @@ internal sealed class ProtectedClientSecretStore
             var json = JsonSerializer.Serialize(secrets);
             var plainBytes = Encoding.UTF8.GetBytes(json);
             var protectedBytes = ProtectedData.Protect(plainBytes, Entropy, DataProtectionScope.CurrentUser);
+            if (File.Exists(filePath))
+            {
+                // Windows denies overwriting a hidden file in create mode, so an earlier save's mark
+                // is cleared first.
+                File.SetAttributes(filePath, File.GetAttributes(filePath) & ~FileAttributes.Hidden);
+            }
+
             File.WriteAllBytes(filePath, protectedBytes);
             try
             {
